@@ -52,7 +52,7 @@ public sealed class SshTerminalSession : IDisposable
     {
         _columns = (uint)Math.Max(40, columns);
         _rows = (uint)Math.Max(10, rows);
-        _ = _shell;
+        _shell?.ChangeWindowSize(_columns, _rows, _columns * 8, _rows * 16);
     }
 
     public void SendLine(string command)

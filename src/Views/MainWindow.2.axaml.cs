@@ -3,13 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using System;
 using SmartTerminal;
-using SmartTerminal.Broadcast;
-using SmartTerminal.Handlers;
-using SmartTerminal.History;
-using SmartTerminal.Interfaces;
-using SmartTerminal.Panels;
-using SmartTerminal.Services;
-using SmartTerminal.Terminal;
 using SmartTerminal.ViewModels;
 using Avalonia.Controls.Documents;
 using Avalonia.Data;
@@ -18,8 +11,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using SmartTerminal.Panels.Tunnels;
-using SmartTerminal.Themes;
 
 namespace SmartTerminal.Views;
 
@@ -49,7 +40,7 @@ public partial class MainWindow : Window
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             Grid.SetColumn(nameText, 0);
-            nameText.Bind(TextBlock.TextProperty, new Binding("TunnelName"));
+            nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
             grid.Children.Add(nameText);
 
             var typeText = new TextBlock();

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -51,10 +52,10 @@ public partial class MainWindow : Window
 
             var contextMenu = new ContextMenu();
             // Each item is disabled when its part is missing, for example "Copy commands only"
-            // while HasCommands is false.
-            contextMenu.Items.Add(CreateCopyMenuItem("Copy all", "HasContent", "FullText"));
-            contextMenu.Items.Add(CreateCopyMenuItem("Copy explanation only", "HasExplanation", "ExplanationText"));
-            contextMenu.Items.Add(CreateCopyMenuItem("Copy commands only", "HasCommands", "CommandsText"));
+            // while CanCopyCommands is false.
+            contextMenu.Items.Add(CreateCopyMenuItem("Copy all", "CanCopyContent", "CopyableContent"));
+            contextMenu.Items.Add(CreateCopyMenuItem("Copy explanation only", "CanCopyExplanation", "ExplanationContent"));
+            contextMenu.Items.Add(CreateCopyMenuItem("Copy commands only", "CanCopyCommands", "CommandsContent"));
             card.ContextMenu = contextMenu;
 
             var body = new StackPanel { Spacing = 8 };
@@ -90,8 +91,8 @@ public partial class MainWindow : Window
             Grid.SetColumn(copyButton, 1);
             copyButton.Classes.Add("chat-command-copy-btn");
             // The copy button is hidden, not disabled, when the message has no content.
-            copyButton.Bind(Visual.IsVisibleProperty, new Binding("HasContent"));
-            copyButton.Bind(Control.TagProperty, new Binding("FullText"));
+            copyButton.Bind(Visual.IsVisibleProperty, new Binding("CanCopyContent"));
+            copyButton.Bind(Control.TagProperty, new Binding("CopyableContent"));
             copyButton.AddHandler(Button.ClickEvent,
                 new EventHandler<RoutedEventArgs>(window.CopyChatMessageButton_OnClick),
                 RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -101,7 +102,7 @@ public partial class MainWindow : Window
             {
                 ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildChatMessageView(serviceProvider))
             };
-            blocks.Bind(ItemsControl.ItemsSourceProperty, new Binding("Blocks"));
+            blocks.Bind(ItemsControl.ItemsSourceProperty, new Binding("DisplayBlocks"));
             body.Children.Add(blocks);
 
             // This section starts hidden and nothing here ever shows it, so the command list stays
@@ -121,12 +122,12 @@ public partial class MainWindow : Window
             var commandsPanel = new StackPanel { Spacing = 4 };
             commandsSection.Children.Add(commandsPanel);
 
-            // Commands bind to the message's own Commands list, separate from Blocks.
+            // Commands bind to the message's own SuggestedCommands list, separate from DisplayBlocks.
             var commands = new ItemsControl
             {
                 ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildCommandCardView(serviceProvider))
             };
-            commands.Bind(ItemsControl.ItemsSourceProperty, new Binding("Commands"));
+            commands.Bind(ItemsControl.ItemsSourceProperty, new Binding("SuggestedCommands"));
             commandsPanel.Children.Add(commands);
 
             return card;

@@ -9,7 +9,6 @@ using System;
 using Avalonia.Markup.Xaml;
 using Renci.SshNet;
 using Renci.SshNet.Common;
-using SmartTerminal.Services;
 using SmartTerminal.Models;
 using SmartTerminal.ViewModels;
 using Avalonia.Threading;
@@ -37,17 +36,17 @@ public partial class MainWindow : Window
 
             var messageText = new SelectableTextBlock();
             grid.Children.Add(messageText);
-            // ShowText and ShowCommand are read from the item's data context; if both are true the
+            // IsText and IsCommand are read from the item's data context; if both are true the
             // two children overlap because no rows are defined on the outer grid.
-            messageText.Bind(Visual.IsVisibleProperty, new Binding("ShowText"));
-            messageText.Bind(TextBlock.TextProperty, new Binding("Message"));
+            messageText.Bind(Visual.IsVisibleProperty, new Binding("IsText"));
+            messageText.Bind(TextBlock.TextProperty, new Binding("Text"));
             messageText.TextWrapping = TextWrapping.Wrap;
             messageText.Classes.Add("chat-message-content");
             messageText.Margin = new Thickness(0, 0, 0, 4);
 
             var commandCard = new Border();
             grid.Children.Add(commandCard);
-            commandCard.Bind(Visual.IsVisibleProperty, new Binding("ShowCommand"));
+            commandCard.Bind(Visual.IsVisibleProperty, new Binding("IsCommand"));
             commandCard.Classes.Add("chat-command-card");
             commandCard.BorderThickness = new Thickness(1, 1, 1, 1);
             commandCard.CornerRadius = new CornerRadius(6, 6, 6, 6);
@@ -67,9 +66,9 @@ public partial class MainWindow : Window
             cardGrid.Children.Add(commandText);
             Grid.SetRow(commandText, 0);
             commandText.Classes.Add("chat-command-text");
-            // The card text and both button tags bind to Message, the same value the plain text
+            // The card text and both button tags bind to Text, the same value the plain text
             // block shows, so the command run or copied is exactly the displayed text.
-            commandText.Bind(TextBlock.TextProperty, new Binding("Message"));
+            commandText.Bind(TextBlock.TextProperty, new Binding("Text"));
             commandText.TextWrapping = TextWrapping.Wrap;
 
             var buttonPanel = new StackPanel();
@@ -85,7 +84,7 @@ public partial class MainWindow : Window
             runButton.Content = "Run in Terminal";
             // The click handlers take the command from Tag rather than from the data context, so
             // the tag binding must stay in step with the text binding.
-            runButton.Bind(Control.TagProperty, new Binding("Message"));
+            runButton.Bind(Control.TagProperty, new Binding("Text"));
             // Direct and Bubble routing with handledEventsToo false: the handler is skipped if
             // something earlier marks the click handled.
             runButton.AddHandler(Button.ClickEvent, new EventHandler<RoutedEventArgs>(root.RunSuggestedCommandButton_OnClick), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
@@ -96,7 +95,7 @@ public partial class MainWindow : Window
             buttonPanel.Children.Add(copyButton);
             copyButton.Classes.Add("chat-command-copy-btn");
             copyButton.Content = "Copy";
-            copyButton.Bind(Control.TagProperty, new Binding("Message"));
+            copyButton.Bind(Control.TagProperty, new Binding("Text"));
             copyButton.AddHandler(Button.ClickEvent, new EventHandler<RoutedEventArgs>(root.CopySuggestedCommandButton_OnClick), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
             copyButton.FontSize = 11;
             copyButton.Padding = new Thickness(8, 4, 8, 4);
@@ -150,7 +149,7 @@ public partial class MainWindow : Window
             runButton.Classes.Add("chat-command-run-btn");
             runButton.Content = "▶ Run in Terminal";
             // The run and copy buttons reuse the chat template's handlers, which is why the tag
-            // carries the command text just as Message does there.
+            // carries the command text just as Text does there.
             runButton.Bind(Control.TagProperty, new Binding());
             runButton.AddHandler(Button.ClickEvent, new EventHandler<RoutedEventArgs>(root.RunSuggestedCommandButton_OnClick), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
             runButton.FontSize = 11;
