@@ -34,6 +34,7 @@ Port $port
 ListenAddress 127.0.0.1
 PasswordAuthentication yes
 KbdInteractiveAuthentication no
+PrintMotd no
 UsePAM yes
 AllowTcpForwarding yes
 Subsystem sftp /usr/lib/openssh/sftp-server

@@ -28,7 +28,7 @@ public sealed record GeneralSettingsState
     public static IReadOnlyList<string> ColorNames { get; } = ColorHexByName.Keys.ToArray();
 
     public int TerminalFontSize { get; init; } = 13;
-    public string TerminalCharColor { get; init; } = "Light Gray";
+    public string TerminalCharColor { get; init; } = "White";
     public string ProxyType { get; init; } = "None";
     public string ProxyHost { get; init; } = string.Empty;
     public int ProxyPort { get; init; } = 1080;

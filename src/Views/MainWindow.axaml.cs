@@ -1145,7 +1145,7 @@ public partial class MainWindow : Window
     {
         Text = TerminalTextParser.StripAnsi(line.Text),
         Foreground = line.Brush,
-        FontFamily = new FontFamily("Cascadia Code,Consolas,Courier New,monospace")
+        FontFamily = new FontFamily("Cascadia Code,Consolas,DejaVu Sans Mono,Courier New,monospace")
     };
 
     /// <summary>
