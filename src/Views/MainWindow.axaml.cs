@@ -766,7 +766,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        CapturePanelWidths();
         foreach (var splitter in _panelGrid.Children.OfType<GridSplitter>().ToList())
         {
             _panelGrid.Children.Remove(splitter);
@@ -798,7 +797,11 @@ public partial class MainWindow : Window
             if (_panelGrid.ColumnDefinitions.Count > 0)
             {
                 var splitter = new GridSplitter { Width = 6, ResizeDirection = GridResizeDirection.Columns, Background = Brushes.Transparent };
-                splitter.DragCompleted += (_, _) => PersistWindowState();
+                splitter.DragCompleted += (_, _) =>
+                {
+                    CapturePanelWidths();
+                    PersistWindowState();
+                };
                 Grid.SetColumn(splitter, _panelGrid.ColumnDefinitions.Count);
                 _panelGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
                 _panelGrid.Children.Add(splitter);
@@ -811,8 +814,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Copies the current column widths, including ones dragged with a splitter, into the saved
-    /// panel widths.
+    /// Copies the column widths that a splitter drag left into the panel widths that layout and
+    /// saving use.
     /// </summary>
     private void CapturePanelWidths()
     {
@@ -832,7 +835,6 @@ public partial class MainWindow : Window
             return;
         }
 
-        CapturePanelWidths();
         _configRepository.Save(new AppConfigState
         {
             ShowConnections = _viewModel.ShowConnections,
@@ -859,7 +861,6 @@ public partial class MainWindow : Window
         }
 
         var panel = this.FindControl<Control>(panelName) ?? throw new InvalidOperationException($"{panelName} was not found.");
-        CapturePanelWidths();
         _panelGrid.Children.Remove(panel);
         panel.IsVisible = true;
         var window = new Window
@@ -1159,6 +1160,7 @@ public partial class MainWindow : Window
         _terminalScrollViewer.Foreground = brush;
         _terminalInputTextBox.FontSize = _generalSettings.TerminalFontSize;
         _terminalInputTextBox.Foreground = brush;
+        UpdateTerminalViewport(_terminalScrollViewer.Bounds.Width, _terminalScrollViewer.Bounds.Height);
         if (_viewModel is not null && _viewModel.TerminalLines.Count > 0)
         {
             _viewModel.SetTerminalOutput(string.Join("\n", _viewModel.TerminalLines.Select(x => x.Text)), _generalSettings);
