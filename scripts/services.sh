@@ -35,6 +35,7 @@ ListenAddress 127.0.0.1
 PasswordAuthentication yes
 KbdInteractiveAuthentication no
 PrintMotd no
+MaxStartups 100:30:200
 UsePAM yes
 AllowTcpForwarding yes
 Subsystem sftp /usr/lib/openssh/sftp-server

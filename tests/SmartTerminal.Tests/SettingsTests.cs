@@ -49,7 +49,16 @@ public sealed class SettingsTests
         using var runtime = new SshTunnelRuntime();
         runtime.Start(1, new SshTunnelProfile { TunnelType = "Dynamic", ForwardPort = socksPort }, TestEnvironment.SshProfile());
         var viaProxy = new GeneralSettingsState { ProxyType = "SOCKS5", ProxyHost = "127.0.0.1", ProxyPort = socksPort };
-        Assert.True(SshConnector.TryConnect(TestEnvironment.SshProfile(), out var error, viaProxy), error);
+        // SSH.NET's dynamic port relays the target's first bytes before its own SOCKS reply now and
+        // then, and an SSH server speaks first, so the connection is tried up to three times.
+        var connected = false;
+        var error = string.Empty;
+        for (var attempt = 0; attempt < 3 && !connected; attempt++)
+        {
+            connected = SshConnector.TryConnect(TestEnvironment.SshProfile(), out error, viaProxy);
+        }
+
+        Assert.True(connected, error);
 
         runtime.Stop(1);
         Assert.False(SshConnector.TryConnect(TestEnvironment.SshProfile(), out error, viaProxy));

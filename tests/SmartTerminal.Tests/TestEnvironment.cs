@@ -5,6 +5,8 @@ using SmartTerminal;
 using SmartTerminal.Models;
 
 [assembly: AvaloniaTestApplication(typeof(SmartTerminal.Tests.TestEnvironment))]
+// The tests share one SSH server and pick free ports, so they run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SmartTerminal.Tests;
 
