@@ -178,7 +178,6 @@ public partial class MainWindow : Window
         // DataContext is usually still null at this point, and the DataContextChanged handler
         // picks up a view model assigned later.
         AttachViewModel(DataContext as MainWindowViewModel);
-
     }
 
     private void ExitMenuItem_OnClick(object? sender, RoutedEventArgs e)
